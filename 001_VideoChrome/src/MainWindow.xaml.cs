@@ -35,7 +35,7 @@ namespace VideoChrome
     /// <summary>
     /// Interaction logic for MainWindow.xaml
     /// </summary>
-    public partial class MainWindow : Window
+    partial class MainWindow : Window
     {
         private ChromiumWebBrowser _chromeBrowser;
 
