@@ -21,7 +21,7 @@ namespace VideoChrome.Tests
 
         private async Task Connect()
         {
-            _manager.ConnectedDevice = (await _manager.FindReceivers()).Last();
+            _manager.ConnectedDevice = (await _manager.FindReceivers()).First();
             await _manager.LoadMedia(_items[0]);
         }
 
