@@ -227,10 +227,19 @@ namespace VideoChrome.Chromecast
             _connectedDevice = null;
         }
 
+        /// <summary>
+        /// The playlist item at the network path, or null.
+        /// </summary>
+        public PlaylistItem GetPlaylistItem(string networkPath)
+        {
+            var playlist = Playlist;
+            var index = playlist.GetIndex(networkPath);
+            return index < 0 ? null : playlist.PlaylistItems[index];
+        }
+
         private PlaylistItem GetPlayingItem()
         {
-            var index = Playlist.GetIndex(GetCurrentMediaPlaying()?.Media?.ContentId);
-            return index < 0 ? null : Playlist.PlaylistItems[index];
+            return GetPlaylistItem(GetCurrentMediaPlaying()?.Media?.ContentId);
         }
 
         private async Task Send(Func<IMediaChannel, Task> command)

@@ -58,14 +58,13 @@ namespace VideoChrome.Utilities
 
         private static float ReadDuration(string networkPath)
         {
-            var playlist = ChromecastManager.Instance.Playlist;
-            var index = playlist.GetIndex(networkPath);
-            if (index < 0)
+            var item = ChromecastManager.Instance.GetPlaylistItem(networkPath);
+            if (item == null)
             {
                 return 0;
             }
 
-            var arguments = $"-v error -show_entries format=duration -of csv=p=0 \"{playlist.PlaylistItems[index].FilePath}\"";
+            var arguments = $"-v error -show_entries format=duration -of csv=p=0 \"{item.FilePath}\"";
             using (var ffprobe = Process.Start(new ProcessStartInfo(FfprobePath, arguments)
             {
                 UseShellExecute = false,

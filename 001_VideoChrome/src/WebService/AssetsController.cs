@@ -26,14 +26,12 @@ namespace VideoChrome.WebService
 
         private object Serve(string fileName)
         {
-            var playlist = ChromecastManager.Instance.Playlist;
-            var index = playlist.GetIndex(NetworkHelper.GetVideoChromeAddress() + Uri.EscapeDataString(fileName));
-            if (index < 0)
+            var item = ChromecastManager.Instance.GetPlaylistItem(NetworkHelper.GetVideoChromeAddress() + Uri.EscapeDataString(fileName));
+            if (item == null)
             {
                 return HttpStatusCode.NotFound;
             }
 
-            var item = playlist.PlaylistItems[index];
             return ConversionManager.Instance.IsConversionNeeded(item.FilePath) ? ServeConversion(item) : ServeFile(item.FilePath);
         }
 
