@@ -61,6 +61,7 @@ namespace VideoChrome
         private volatile bool _isChangingTime;
         private DispatcherTimer _licensingTimer;
         private volatile float _time = 0;
+        private volatile int _timerGeneration;
         private ListViewDragDropManager<TrackViewModel> _listViewDragDropManager;
         private Task _searchConnectedDevice;
         private Task _startWebService;
@@ -456,16 +457,17 @@ var localIpAddress = '{localIpAddress}';
         }
 
         /// <summary>
-        /// _isPlaying guards against a second ticking loop. StopTimer only clears the flag, and the
-        /// running loop exits within about a second.
+        /// _isPlaying guards against a second ticking loop. StopTimer only clears the flag; a loop
+        /// still sleeping when a new one starts exits because its generation is no longer current.
         /// </summary>
         private void StartTimer(TrackViewModel trackToPlay)
         {
             if (_isPlaying)
                 return;
             _isPlaying = true;
+            var generation = ++_timerGeneration;
             var dispatcher = Dispatcher.CurrentDispatcher;
-            Task.Factory.StartNew(() => UpdateTimeThread(dispatcher, trackToPlay));
+            Task.Factory.StartNew(() => UpdateTimeThread(dispatcher, trackToPlay, generation));
         }
 
         private void StopTimer()
@@ -473,12 +475,13 @@ var localIpAddress = '{localIpAddress}';
             _isPlaying = false;
         }
 
-        private async Task UpdateTimeThread(Dispatcher dispatcher, TrackViewModel trackToPlay)
+        private async Task UpdateTimeThread(Dispatcher dispatcher, TrackViewModel trackToPlay, int generation)
         {
             var videoInfo = VideoHelper.GetVideoInfo(trackToPlay.NetworkPath);
             // The local clock advances one second per pass and stops at the duration. The sync in
-            // UpdatePlayerState corrects drift.
-            while (_isPlaying && _time < videoInfo.Duration)
+            // UpdatePlayerState corrects drift. At the end the flag is cleared, so the next item's
+            // PLAYING poll starts a new loop.
+            while (_isPlaying && generation == _timerGeneration && _time < videoInfo.Duration)
             {
                 await dispatcher.BeginInvoke(new Action(() =>
                 {
@@ -494,6 +497,9 @@ var localIpAddress = '{localIpAddress}';
                 await Task.Delay(1000);
                 _time++;
             }
+
+            if (generation == _timerGeneration)
+                _isPlaying = false;
         }
 
         private void OnAddFileButtonClick(object sender, RoutedEventArgs e)
@@ -534,6 +540,8 @@ var localIpAddress = '{localIpAddress}';
                 playedPauseTrack.IsPlaying = playedPauseTrack.IsPaused = false;
             }
 
+            StopTimer();
+            _time = 0;
             await ChromecastManager.Instance.Stop();
         }
 
