@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using VideoChrome.WebService;
 
@@ -13,7 +12,7 @@ namespace VideoChrome.ViewModels
         public TrackViewModel(string filePath)
         {
             FilePath = filePath;
-            NetworkPath = NetworkHelper.GetVideoChromeAddress() + Uri.EscapeDataString(Path.GetFileName(filePath));
+            NetworkPath = NetworkHelper.GetNetworkPath(Path.GetFileName(filePath));
         }
 
         public string FilePath { get; }

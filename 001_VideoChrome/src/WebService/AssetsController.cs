@@ -26,7 +26,7 @@ namespace VideoChrome.WebService
 
         private object Serve(string fileName)
         {
-            var item = ChromecastManager.Instance.GetPlaylistItem(NetworkHelper.GetVideoChromeAddress() + Uri.EscapeDataString(fileName));
+            var item = ChromecastManager.Instance.GetPlaylistItem(NetworkHelper.GetNetworkPath(fileName));
             if (item == null)
             {
                 return HttpStatusCode.NotFound;

@@ -37,6 +37,14 @@ namespace VideoChrome.WebService
         }
 
         /// <summary>
+        /// Where the web service serves the file of that name: what the device fetches.
+        /// </summary>
+        public static string GetNetworkPath(string fileName)
+        {
+            return GetVideoChromeAddress() + Uri.EscapeDataString(fileName);
+        }
+
+        /// <summary>
         /// Runs VideoChromeConsole.exe from the program's folder elevated, and waits for it. Returns
         /// false when it fails or the elevation is refused.
         /// </summary>
