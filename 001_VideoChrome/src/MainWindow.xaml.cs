@@ -54,7 +54,7 @@ namespace VideoChrome
         const int SW_HIDE = 0;
         const int SW_SHOW = 5;
 
-        private bool _isPlaying = false;
+        private bool _isTimerRunning = false;
         /// <summary>
         /// Volatile because the background loops read these fields.
         /// </summary>
@@ -79,19 +79,19 @@ namespace VideoChrome
 
             // A WinForms timer raises Tick on the UI thread, so the volatile flag is also set
             // there.
-            _timer = new System.Windows.Forms.Timer();
-            _timer.Interval = 2000;
-            _timer.Tick += _timer_Tick;
+            _volumeSyncTimer = new System.Windows.Forms.Timer();
+            _volumeSyncTimer.Interval = 2000;
+            _volumeSyncTimer.Tick += VolumeSyncTimerTick;
         }
 
         /// <summary>
         /// One-shot: it re-enables volume sync from the device, then stops until the next volume
         /// change restarts it.
         /// </summary>
-        private void _timer_Tick(object sender, EventArgs e)
+        private void VolumeSyncTimerTick(object sender, EventArgs e)
         {
             _hasChangedVolume = true;
-            _timer.Stop();
+            _volumeSyncTimer.Stop();
         }
 
         private void OnTrackViewModelsCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
@@ -250,15 +250,15 @@ namespace VideoChrome
                                 // quarter of the gap; within 0.5 s it is left alone. From a local
                                 // 100 s, a device time of 103 gives 103, 101 gives 100.25, and
                                 // 100.4 leaves 100.
-                                var varTime = (float)currentMedia.CurrentTime - _time;
+                                var timeDifference = (float)currentMedia.CurrentTime - _time;
 
-                                if (Math.Abs(varTime) > 2f)
+                                if (Math.Abs(timeDifference) > 2f)
                                 {
-                                    _time = (float)(_time + varTime);
+                                    _time = (float)(_time + timeDifference);
                                 }
-                                else if (Math.Abs(varTime) > 0.5F)
+                                else if (Math.Abs(timeDifference) > 0.5F)
                                 {
-                                    _time = (float)(_time + varTime / 4);
+                                    _time = (float)(_time + timeDifference / 4);
                                 }
 
                                 if (currentMedia.PlayerState == "PLAYING")
@@ -267,9 +267,9 @@ namespace VideoChrome
 
                                     var currentVolume = ChromecastManager.Instance.GetCurrentVolume();
                                     // The slider is only pulled from the device when
-                                    // _hasChangedVolume is set. _timer sets it 2 s after the user
-                                    // releases the volume slider, so a stale device value cannot
-                                    // drag the slider back meanwhile.
+                                    // _hasChangedVolume is set. _volumeSyncTimer sets it 2 s after
+                                    // the user releases the volume slider, so a stale device value
+                                    // cannot drag the slider back meanwhile.
                                     if (_currentVolume != currentVolume && _hasChangedVolume)
                                     {
                                         _currentVolume = currentVolume;
@@ -362,13 +362,13 @@ var localIpAddress = '{localIpAddress}';
             var resourcesDirectory = $@"{Directory.GetCurrentDirectory()}\html-resources\index.html";
             _chromeBrowser = new ChromiumWebBrowser();
             _chromeBrowser.Address = "http://192.168.0.102:8080/index.html";
-            var settingsi = new BrowserSettings()
+            var browserSettings = new BrowserSettings()
             {
                 FileAccessFromFileUrls = CefState.Enabled,
                 UniversalAccessFromFileUrls = CefState.Enabled,
                 WebSecurity = CefState.Disabled,
             };
-            _chromeBrowser.BrowserSettings = settingsi;
+            _chromeBrowser.BrowserSettings = browserSettings;
         }
 
         private static bool CreateRuleIfNecessary()
@@ -457,14 +457,15 @@ var localIpAddress = '{localIpAddress}';
         }
 
         /// <summary>
-        /// _isPlaying guards against a second ticking loop. StopTimer only clears the flag; a loop
-        /// still sleeping when a new one starts exits because its generation is no longer current.
+        /// _isTimerRunning guards against a second ticking loop. StopTimer only clears the flag; a
+        /// loop still sleeping when a new one starts exits because its generation is no longer
+        /// current.
         /// </summary>
         private void StartTimer(TrackViewModel trackToPlay)
         {
-            if (_isPlaying)
+            if (_isTimerRunning)
                 return;
-            _isPlaying = true;
+            _isTimerRunning = true;
             var generation = ++_timerGeneration;
             var dispatcher = Dispatcher.CurrentDispatcher;
             Task.Factory.StartNew(() => UpdateTimeThread(dispatcher, trackToPlay, generation));
@@ -472,7 +473,7 @@ var localIpAddress = '{localIpAddress}';
 
         private void StopTimer()
         {
-            _isPlaying = false;
+            _isTimerRunning = false;
         }
 
         private async Task UpdateTimeThread(Dispatcher dispatcher, TrackViewModel trackToPlay, int generation)
@@ -481,7 +482,7 @@ var localIpAddress = '{localIpAddress}';
             // The local clock advances one second per pass and stops at the duration. The sync in
             // UpdatePlayerState corrects drift. At the end the flag is cleared, so the next item's
             // PLAYING poll starts a new loop.
-            while (_isPlaying && generation == _timerGeneration && _time < videoInfo.Duration)
+            while (_isTimerRunning && generation == _timerGeneration && _time < videoInfo.Duration)
             {
                 await dispatcher.BeginInvoke(new Action(() =>
                 {
@@ -499,7 +500,7 @@ var localIpAddress = '{localIpAddress}';
             }
 
             if (generation == _timerGeneration)
-                _isPlaying = false;
+                _isTimerRunning = false;
         }
 
         private void OnAddFileButtonClick(object sender, RoutedEventArgs e)
@@ -626,7 +627,7 @@ var localIpAddress = '{localIpAddress}';
 
         private double _currentVolume = 0;
         private volatile bool _hasChangedVolume = false;
-        private System.Windows.Forms.Timer _timer;
+        private System.Windows.Forms.Timer _volumeSyncTimer;
 
         private void VolumeSlider_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
@@ -636,8 +637,8 @@ var localIpAddress = '{localIpAddress}';
                 var volume = (float)(VolumeSlider.Value * 0.01);
                 ChromecastManager.Instance.SetVolume(volume);
                 // Restarting makes the 2 s window count from the latest release.
-                _timer.Stop();
-                _timer.Start();
+                _volumeSyncTimer.Stop();
+                _volumeSyncTimer.Start();
             }
         }
 
@@ -657,10 +658,10 @@ var localIpAddress = '{localIpAddress}';
         {
             // ValueChanged also fires for programmatic updates. Time is computed against the
             // playing track, not the selected one.
-            var selectedTrack = MainViewModel.Tracks.FirstOrDefault(x => x.IsPlaying);
-            if (selectedTrack != null)
+            var playingTrack = MainViewModel.Tracks.FirstOrDefault(x => x.IsPlaying);
+            if (playingTrack != null)
             {
-                var mediaInfo = VideoHelper.GetVideoInfo(selectedTrack.NetworkPath);
+                var mediaInfo = VideoHelper.GetVideoInfo(playingTrack.NetworkPath);
                 var percentageValue = (float)(PlayerSlider.Value * 0.01);
                 SetVideoTime(percentageValue * mediaInfo.Duration);
             }
