@@ -254,11 +254,11 @@ namespace VideoChrome
 
                                 if (Math.Abs(timeDifference) > 2f)
                                 {
-                                    _time = (float)(_time + timeDifference);
+                                    _time = _time + timeDifference;
                                 }
                                 else if (Math.Abs(timeDifference) > 0.5F)
                                 {
-                                    _time = (float)(_time + timeDifference / 4);
+                                    _time = _time + timeDifference / 4;
                                 }
 
                                 if (currentMedia.PlayerState == "PLAYING")
@@ -359,7 +359,6 @@ var localIpAddress = '{localIpAddress}';
             //Initialize cef with the provided settings
             Cef.Initialize(settings);
 
-            var resourcesDirectory = $@"{Directory.GetCurrentDirectory()}\html-resources\index.html";
             _chromeBrowser = new ChromiumWebBrowser();
             _chromeBrowser.Address = "http://192.168.0.102:8080/index.html";
             var browserSettings = new BrowserSettings()

@@ -28,7 +28,7 @@ namespace VideoChrome.Console
                                 | FirewallProfiles.Public,
                             appName,
                             FirewallAction.Allow,
-                            (ushort)port,
+                            port,
                             FirewallProtocol.Any);
 
                 rule.Direction = FirewallDirection.Inbound;
