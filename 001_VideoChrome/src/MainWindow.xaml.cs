@@ -375,7 +375,7 @@ var localIpAddress = '{localIpAddress}';
             var firewallManager = FirewallManager.Instance;
             // A rule counts only if both the name "VideoChrome" and port 22114 match. Otherwise
             // the console helper is started to create it.
-            if (!firewallManager.Rules.Any(x => x.Name == "VideoChrome" && x.LocalPorts.ToList().Contains(22114)))
+            if (!firewallManager.Rules.Any(x => x.Name == "VideoChrome" && x.LocalPorts.ToList().Contains(NetworkHelper.Port)))
             {
                 return NetworkHelper.StartVideoChromeConsole();
             }

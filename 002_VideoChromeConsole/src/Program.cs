@@ -10,7 +10,7 @@ namespace VideoChrome.Console
     class Program
     {
         private const string appName = "VideoChrome";
-        private const ushort port = 22114;
+        private const ushort port = NetworkHelper.Port;
 
         static void Main(string[] args)
         {
